@@ -92,20 +92,18 @@ namespace TaldaLio.NDiagnostics.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to &lt;TaskGroups&gt;
-        ///  &lt;TaskGroup Name=&quot;App&quot;&gt;
-        ///    &lt;PreReqs&gt;
-        ///      &lt;Task Type=&quot;NETFX&quot; Name=&quot;.NET Framework 2.0&quot; Version=&quot;2.0&quot;/&gt;
-        ///    &lt;/PreReqs&gt;
-        ///    &lt;Tasks&gt;
-        ///      &lt;Task Type=&quot;Folder&quot; Name=&quot;App Folder&quot; Path=&quot;%ProgramFiles%\Company\Product&quot;/&gt;
-        ///      &lt;Task Type=&quot;File&quot; Name=&quot;Domain&quot; Path=&quot;%ProgramFiles%\Company\Product\Product.Domain.dll&quot; MinVersion=&quot;1.0.0.0&quot;/&gt;
-        ///      &lt;Task Type=&quot;File&quot; Name=&quot;Framework&quot; Path=&quot;%ProgramFiles%\Company\Product\Product.Framework.dll&quot; MinVersion=&quot;1.0.0.0&quot;/&gt;
-        ///      &lt;Task Type= [rest of string was truncated]&quot;;.
+        ///   Looks up a localized string similar to &lt;NDiagnostics title=&quot;.NET Diagnostics Report&quot;&gt;
+        ///  &lt;Group name=&quot;Computer Settings&quot;&gt;
+        ///    &lt;!-- The following checks if the .NET framework is installed and if so 
+        ///         which version.  Any Framework versions that are installed side-by-side 
+        ///         will also be listed.  You can also remove this if you feel it is not 
+        ///         necessary.  The valid values are: 1.1 or 2.0 or 3.0.  All machines 
+        ///         successfully running ASP.NET 2.0 and 3.0 also have the .NET Framework 
+        ///    [rest of string was truncated]&quot;;.
         /// </summary>
         internal static string NDiagnostics_xml {
             get {
-                return ResourceManager.GetString("NDiagnostics.xml", resourceCulture);
+                return ResourceManager.GetString("NDiagnostics_xml", resourceCulture);
             }
         }
         
