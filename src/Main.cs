@@ -147,6 +147,7 @@ namespace TaldaLio.NDiagnostics
 			this.menuViewTaskMessage.Name = "menuViewTaskMessage";
 			this.menuViewTaskMessage.Size = new System.Drawing.Size(178, 22);
 			this.menuViewTaskMessage.Text = "View Task Message";
+			this.menuViewTaskMessage.Click += new System.EventHandler(this.menuViewTaskMessage_Click);
 			// 
 			// toolStripSeparator2
 			// 
@@ -389,6 +390,20 @@ namespace TaldaLio.NDiagnostics
             InitializeDisplay();
         }
 
+		/// <summary>
+		/// Handles the Start Scan shortcut (F5) on the form: Mono registers a context menu item's
+		/// shortcut only when it is set before the item is added to its menu.
+		/// </summary>
+		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
+		{
+			if (keyData == menuStartScan.ShortcutKeys)
+			{
+				menuStartScan.PerformClick();
+				return true;
+			}
+			return base.ProcessCmdKey(ref msg, keyData);
+		}
+
         #region Button Clicks...
         private void btnStartScan_Click(object sender, EventArgs e)
         {
@@ -577,6 +592,7 @@ namespace TaldaLio.NDiagnostics
 					ListViewGroup lvGroup = this.lvGroups.Groups.Add(group.Name, group.Name);
 					foreach (DiagnosticTask task in group.Tasks)
 					{
+						task.Status = TaskStatus.NotRun;
 						string[] values = new string[3] { task.Description, task.StatusText, string.Empty };
 						ListViewItem item = new ListViewItem(values, lvGroup);
 						// The task Id is stored as the key that GetListViewItem later compares
@@ -614,6 +630,18 @@ namespace TaldaLio.NDiagnostics
 		}
 
 		// ContextMenu Item Clicks...
+		private void menuViewTaskMessage_Click(object sender, EventArgs e)
+		{
+			// Show the selected task's whole message...
+			if (lvGroups.SelectedItems.Count == 0)
+				return;
+
+			foreach (TaskGroup group in this._taskHandler.TaskGroups)
+				foreach (DiagnosticTask task in group.Tasks)
+					if (lvGroups.SelectedItems[0].Tag.ToString().Equals(task.Id))
+						MessageBox.Show(this, task.Message, task.Description);
+		}
+
 		private void menuShowAboutDialog_Click(object sender, EventArgs e)
 		{
 			// Show the About dialog...
