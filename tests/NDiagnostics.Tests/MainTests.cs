@@ -24,9 +24,7 @@ namespace TaldaLio.NDiagnostics.Tests
 
 		private static Main Open(string tasks)
 		{
-			string file = Path.GetTempFileName();
-			File.WriteAllText(file, "<NDiagnostics title=\"Window\"><Group name=\"G\">" + tasks + "</Group></NDiagnostics>");
-			Main main = new Main(file);
+			Main main = new Main(Configuration.WriteTasks(tasks));
 			main.Show();
 			return main;
 		}

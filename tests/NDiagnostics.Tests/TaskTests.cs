@@ -1,0 +1,151 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Threading;
+using Microsoft.Win32;
+using Xunit;
+
+namespace TaldaLio.NDiagnostics.Tests
+{
+	/// <summary>
+	/// Each task loaded from a configuration file and executed: its pass and its failures.
+	/// </summary>
+	public class TaskTests
+	{
+		private static readonly string Missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+		private static void AssertPasses(DiagnosticTask task)
+		{
+			Assert.Equal("", task.Message);
+			Assert.Equal(TaskStatus.Completed, task.Status);
+		}
+
+		private static void AssertFails(string message, DiagnosticTask task)
+		{
+			Assert.Equal(message, task.Message);
+			Assert.Equal(TaskStatus.Error, task.Status);
+		}
+
+		[Fact]
+		public void ExecTaskComparesTheExitCode()
+		{
+			AssertPasses(Configuration.Run("<Task name=\"ExecTask\" path=\"/bin/sh\" arguments=\"-c &quot;exit 3&quot;\" exitCode=\"3\"/>"));
+			AssertFails("The process did not complete successfully.  The expected exit code is 0; The actual exit code is 3.",
+				Configuration.Run("<Task name=\"ExecTask\" path=\"/bin/sh\" arguments=\"-c &quot;exit 3&quot;\"/>"));
+
+			DiagnosticTask missing = Configuration.Run("<Task name=\"ExecTask\" path=\"" + Missing + "\"/>");
+			Assert.Equal(TaskStatus.Error, missing.Status);
+			Assert.StartsWith("The process could not be started: ", missing.Message);
+		}
+
+		[Fact]
+		public void NETFXTaskLooksForTheFrameworkFolder()
+		{
+			string systemRoot = Environment.GetEnvironmentVariable("SystemRoot");
+			try
+			{
+				string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+				Directory.CreateDirectory(Path.Combine(root, "Microsoft.NET", "Framework", "v4.0.30319"));
+				Environment.SetEnvironmentVariable("SystemRoot", root);
+
+				AssertPasses(Configuration.Run("<Task name=\"NETFXTask\" version=\"4.0.30319\"/>"));
+				AssertFails("The .NET Framework verion '2.0.50727' was not found.",
+					Configuration.Run("<Task name=\"NETFXTask\" version=\"2.0.50727\"/>"));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("SystemRoot", systemRoot);
+			}
+		}
+
+		[Fact]
+		public void FileTaskChecksExistenceAndVersion()
+		{
+			string exe = typeof(Main).Assembly.Location;
+			AssertPasses(Configuration.Run("<Task name=\"FileTask\" path=\"" + exe + "\" version=\"1.0\"/>"));
+			AssertPasses(Configuration.Run("<Task name=\"FileTask\" path=\"" + exe + "\" minVersion=\"0.9.5\"/>"));
+
+			AssertFails("The file version does not match. The actual version is '1.0.0.0' but should be '1.0.0.1'.",
+				Configuration.Run("<Task name=\"FileTask\" path=\"" + exe + "\" version=\"1.0.0.1\"/>"));
+			AssertFails("The file version does not match. The actual version is '1.0.0.0' but should be at least '1.0.1'.",
+				Configuration.Run("<Task name=\"FileTask\" path=\"" + exe + "\" minVersion=\"1.0.1\"/>"));
+			AssertFails("The file '" + Missing + "' could not be found.",
+				Configuration.Run("<Task name=\"FileTask\" path=\"" + Missing + "\"/>"));
+		}
+
+		[Fact]
+		public void ProcessRunningTaskFindsTheProcessByName()
+		{
+			using (Process sleep = Process.Start("/bin/sleep", "30"))
+			{
+				try
+				{
+					AssertPasses(Configuration.Run("<Task name=\"ProcessRunningTask\" processName=\"sleep\"/>"));
+				}
+				finally
+				{
+					sleep.Kill();
+				}
+			}
+			AssertFails("The process 'Nothing' (ndiagnostics-none) is not running.",
+				Configuration.Run("<Task name=\"ProcessRunningTask\" processName=\"ndiagnostics-none\" processDescription=\"Nothing\"/>"));
+		}
+
+		[Fact]
+		public void RegistryTaskReadsKeyAndValue()
+		{
+			string key = @"Software\NDiagnostics.Tests\" + Guid.NewGuid().ToString("N");
+			using (RegistryKey written = Registry.CurrentUser.CreateSubKey(key))
+			{
+				written.SetValue("Plain", "Value");
+				written.SetValue("Path", "%HOME%/x", RegistryValueKind.ExpandString);
+			}
+			try
+			{
+				string task = "<Task name=\"RegistryTask\" baseKey=\"HKEY_CURRENT_USER\" key=\"\\" + key + "\" ";
+				AssertPasses(Configuration.Run(task + "/>"));
+				AssertPasses(Configuration.Run(task + "valueName=\"Plain\" value=\"VALUE\"/>"));
+				AssertPasses(Configuration.Run(task + "valueName=\"Path\" value=\"%HOME%/x\"/>"));
+				AssertPasses(Configuration.Run(task + "valueName=\"Path\" value=\"" + Environment.GetEnvironmentVariable("HOME") + "/x\" expandVariables=\"true\"/>"));
+
+				AssertFails("The registry value should be set to 'Other but is set to Value.",
+					Configuration.Run(task + "valueName=\"Plain\" value=\"Other\"/>"));
+				AssertFails("The registry value 'None does not exist.", Configuration.Run(task + "valueName=\"None\" value=\"x\"/>"));
+				AssertFails(@"The registry key 'HKEY_CURRENT_USER\" + key + @"\none could not be opened.",
+					Configuration.Run("<Task name=\"RegistryTask\" baseKey=\"HKEY_CURRENT_USER\" key=\"" + key + "\\none\"/>"));
+			}
+			finally
+			{
+				Registry.CurrentUser.DeleteSubKeyTree(key);
+			}
+		}
+
+		[Fact]
+		public void UrlTaskGetsTheUrl()
+		{
+			int port = 20000 + new Random().Next(20000);
+			string prefix = "http://127.0.0.1:" + port + "/";
+			using (HttpListener listener = new HttpListener())
+			{
+				listener.Prefixes.Add(prefix);
+				listener.Start();
+				Thread server = new Thread(() =>
+				{
+					for (int n = 0; n < 2; n++)
+					{
+						HttpListenerContext context = listener.GetContext();
+						context.Response.StatusCode = context.Request.Url.AbsolutePath == "/ok" ? 200 : 404;
+						context.Response.Close();
+					}
+				});
+				server.Start();
+
+				AssertPasses(Configuration.Run("<Task name=\"UrlTask\" url=\"" + prefix + "ok\"/>"));
+				AssertFails("The remote server returned an error: (404) Not Found.",
+					Configuration.Run("<Task name=\"UrlTask\" url=\"" + prefix + "gone\"/>"));
+				server.Join();
+			}
+		}
+	}
+}
