@@ -147,5 +147,34 @@ namespace TaldaLio.NDiagnostics.Tests
 				server.Join();
 			}
 		}
+
+		[Fact]
+		public void RoleTaskChecksThisMachinesGroups()
+		{
+			AssertPasses(Configuration.Run("<Task name=\"RoleTask\" userName=\"root\" role=\"root\"/>"));
+			AssertFails("The user 'nobody' is not a member of group 'root'.",
+				Configuration.Run("<Task name=\"RoleTask\" userName=\"nobody\" role=\"root\"/>"));
+		}
+
+		[Fact]
+		public void WindowsServiceTaskChecksTheService()
+		{
+			string services = Environment.GetEnvironmentVariable("NDIAGNOSTICS_SERVICES");
+			try
+			{
+				Environment.SetEnvironmentVariable("NDIAGNOSTICS_SERVICES", Configuration.Write("Spooler,Running,Auto,LocalSystem\n"));
+				AssertPasses(Configuration.Run("<Task name=\"WindowsServiceTask\" serviceName=\"spooler\" serviceStatus=\"running\" startupType=\"Auto\" startupAccount=\"localsystem\"/>"));
+				AssertFails("The Windows Server status should be 'Stopped' but is currently 'Running'.\n" +
+					"The Windows Service Startup Type should be 'Manual' but is currently 'Auto'.\n" +
+					"The Windows Service Startup Account should be 'NT AUTHORITY\\LocalService' but is currently 'LocalSystem'.",
+					Configuration.Run("<Task name=\"WindowsServiceTask\" serviceName=\"Spooler\" serviceStatus=\"Stopped\" startupType=\"Manual\" startupAccount=\"NT AUTHORITY\\LocalService\"/>"));
+				AssertFails("The Windows Service 'Fax' could not be found.",
+					Configuration.Run("<Task name=\"WindowsServiceTask\" serviceName=\"Fax\"/>"));
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("NDIAGNOSTICS_SERVICES", services);
+			}
+		}
 	}
 }
