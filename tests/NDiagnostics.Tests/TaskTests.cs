@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -14,6 +15,8 @@ namespace TaldaLio.NDiagnostics.Tests
 	public class TaskTests
 	{
 		private static readonly string Missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+		// The SQL Server stand-in that .ci/run starts (stubs/SqlServer).
+		private const string SqlServer = "Server=127.0.0.1,14330;User ID=sa;Password=stand-in;Connect Timeout=5";
 
 		private static void AssertPasses(DiagnosticTask task)
 		{
@@ -175,6 +178,33 @@ namespace TaldaLio.NDiagnostics.Tests
 			{
 				Environment.SetEnvironmentVariable("NDIAGNOSTICS_SERVICES", services);
 			}
+		}
+
+		[Fact]
+		public void SqlServerTaskChecksTableAndQuery()
+		{
+			string table = "Customers" + Guid.NewGuid().ToString("N");
+			using (SqlConnection connection = new SqlConnection(SqlServer))
+			{
+				connection.Open();
+				new SqlCommand("CREATE TABLE " + table + " (Name TEXT)", connection).ExecuteNonQuery();
+				SqlCommand insert = new SqlCommand("INSERT INTO " + table + " VALUES (@name)", connection);
+				insert.Parameters.AddWithValue("@name", "Ann");
+				insert.ExecuteNonQuery();
+			}
+			string task = "<Task name=\"SqlServerTask\" connectionString=\"" + SqlServer + "\" ";
+
+			AssertPasses(Configuration.Run(task + "tableName=\"dbo." + table + "\" scalarQuery=\"SELECT Name FROM " + table + "\" scalarValue=\"ann\"/>"));
+			AssertFails("A query result of 'Bob' was expected; 'Ann' was returned.",
+				Configuration.Run(task + "scalarQuery=\"SELECT Name FROM " + table + "\" scalarValue=\"Bob\"/>"));
+			// Mono's SqlException.Message repeats the server's message on a second line.
+			DiagnosticTask missing = Configuration.Run(task + "tableName=\"dbo.Missing\"/>");
+			Assert.Equal(TaskStatus.Error, missing.Status);
+			Assert.Equal("Invalid object name 'dbo.Missing'.", missing.Message.Split('\n')[0]);
+
+			DiagnosticTask down = Configuration.Run("<Task name=\"SqlServerTask\" connectionString=\"Server=127.0.0.1,1;User ID=sa;Password=x;Connect Timeout=2\"/>");
+			Assert.Equal(TaskStatus.Error, down.Status);
+			Assert.NotEqual("", down.Message);
 		}
 	}
 }
