@@ -30,6 +30,20 @@ namespace TaldaLio.NDiagnostics.Tests
 			Assert.Equal(TaskStatus.Error, task.Status);
 		}
 
+		private static void WithEnvironment(string name, string value, Action run)
+		{
+			string saved = Environment.GetEnvironmentVariable(name);
+			Environment.SetEnvironmentVariable(name, value);
+			try
+			{
+				run();
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable(name, saved);
+			}
+		}
+
 		[Fact]
 		public void ExecTaskComparesTheExitCode()
 		{
@@ -45,21 +59,14 @@ namespace TaldaLio.NDiagnostics.Tests
 		[Fact]
 		public void NETFXTaskLooksForTheFrameworkFolder()
 		{
-			string systemRoot = Environment.GetEnvironmentVariable("SystemRoot");
-			try
+			string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(root, "Microsoft.NET", "Framework", "v4.0.30319"));
+			WithEnvironment("SystemRoot", root, () =>
 			{
-				string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-				Directory.CreateDirectory(Path.Combine(root, "Microsoft.NET", "Framework", "v4.0.30319"));
-				Environment.SetEnvironmentVariable("SystemRoot", root);
-
 				AssertPasses(Configuration.Run("<Task name=\"NETFXTask\" version=\"4.0.30319\"/>"));
 				AssertFails("The .NET Framework verion '2.0.50727' was not found.",
 					Configuration.Run("<Task name=\"NETFXTask\" version=\"2.0.50727\"/>"));
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("SystemRoot", systemRoot);
-			}
+			});
 		}
 
 		[Fact]
@@ -162,10 +169,8 @@ namespace TaldaLio.NDiagnostics.Tests
 		[Fact]
 		public void WindowsServiceTaskChecksTheService()
 		{
-			string services = Environment.GetEnvironmentVariable("NDIAGNOSTICS_SERVICES");
-			try
+			WithEnvironment("NDIAGNOSTICS_SERVICES", Configuration.Write("Spooler,Running,Auto,LocalSystem\n"), () =>
 			{
-				Environment.SetEnvironmentVariable("NDIAGNOSTICS_SERVICES", Configuration.Write("Spooler,Running,Auto,LocalSystem\n"));
 				AssertPasses(Configuration.Run("<Task name=\"WindowsServiceTask\" serviceName=\"spooler\" serviceStatus=\"running\" startupType=\"Auto\" startupAccount=\"localsystem\"/>"));
 				AssertFails("The Windows Server status should be 'Stopped' but is currently 'Running'.\n" +
 					"The Windows Service Startup Type should be 'Manual' but is currently 'Auto'.\n" +
@@ -173,11 +178,7 @@ namespace TaldaLio.NDiagnostics.Tests
 					Configuration.Run("<Task name=\"WindowsServiceTask\" serviceName=\"Spooler\" serviceStatus=\"Stopped\" startupType=\"Manual\" startupAccount=\"NT AUTHORITY\\LocalService\"/>"));
 				AssertFails("The Windows Service 'Fax' could not be found.",
 					Configuration.Run("<Task name=\"WindowsServiceTask\" serviceName=\"Fax\"/>"));
-			}
-			finally
-			{
-				Environment.SetEnvironmentVariable("NDIAGNOSTICS_SERVICES", services);
-			}
+			});
 		}
 
 		[Fact]
