@@ -103,18 +103,19 @@ namespace TaldaLio.NDiagnostics.SqlServerStandIn
 		{
 			MemoryStream message = new MemoryStream();
 			byte[] header = new byte[8];
+			type = 0;
 			do
 			{
 				if (!ReadFully(header))
-					break;
+					return null;
+				type = header[0];
 				byte[] payload = new byte[((header[2] << 8) | header[3]) - 8];
 				if (!ReadFully(payload))
-					break;
+					return null;
 				message.Write(payload, 0, payload.Length);
 			}
 			while ((header[1] & 0x01) == 0);
-			type = header[0];
-			return message.Length == 0 && header[0] == 0 ? null : message.ToArray();
+			return message.ToArray();
 		}
 
 		private bool ReadFully(byte[] buffer)
@@ -124,10 +125,7 @@ namespace TaldaLio.NDiagnostics.SqlServerStandIn
 			{
 				int n = _stream.Read(buffer, read, buffer.Length - read);
 				if (n == 0)
-				{
-					Array.Clear(buffer, 0, buffer.Length);
 					return false;
-				}
 				read += n;
 			}
 			return true;
@@ -272,31 +270,34 @@ namespace TaldaLio.NDiagnostics.SqlServerStandIn
 
 			string statement = null;
 			List<SqliteParameter> parameters = new List<SqliteParameter>();
-			for (int n = 0; reader.BaseStream.Position < message.Length; n++)
+			try
 			{
-				string name = new string(reader.ReadChars(reader.ReadByte()));
-				reader.ReadByte();
-				object value = ReadValue(reader);
-				if (n == 0)
-					statement = (string)value;
-				else if (n > 1)
-					parameters.Add(new SqliteParameter(name, value ?? DBNull.Value));
+				for (int n = 0; reader.BaseStream.Position < message.Length; n++)
+				{
+					string name = new string(reader.ReadChars(reader.ReadByte()));
+					reader.ReadByte();
+					object value = ReadValue(reader);
+					if (n == 0)
+						statement = (string)value;
+					else if (n > 1)
+						parameters.Add(new SqliteParameter(name, value ?? DBNull.Value));
+				}
+			}
+			catch (NotSupportedException ex)
+			{
+				_errors.Add(new SqlError(50000, 16, 1, ex.Message));
+				return Tokens(writer => WriteCallEnd(writer, WriteErrors(writer)));
 			}
 			return Execute(statement, parameters, true);
 		}
 
 		/// <summary>
-		/// Reads a parameter's TYPE_INFO and value: the Unicode strings and integers SqlClient sends.
+		/// Reads a parameter's TYPE_INFO and value: the Unicode strings that SqlClient sends for
+		/// sp_executesql and for string parameters.
 		/// </summary>
 		private static object ReadValue(BinaryReader reader)
 		{
 			byte type = reader.ReadByte();
-			if (type == 0x26)
-			{
-				reader.ReadByte();
-				int length = reader.ReadByte();
-				return length == 0 ? null : (object)(length == 8 ? reader.ReadInt64() : length == 4 ? reader.ReadInt32() : length == 2 ? reader.ReadInt16() : reader.ReadByte());
-			}
 			if (type != 0xE7 && type != 0xEF)
 				throw new NotSupportedException(string.Format("Parameters of type 0x{0:X2} are not supported.", type));
 
@@ -352,9 +353,9 @@ namespace TaldaLio.NDiagnostics.SqlServerStandIn
 						}
 					}
 				}
-				catch (SqliteException ex)
+				catch (Exception ex) when (ex is SqliteException || ex is InvalidOperationException)
 				{
-					_errors.Add(new SqlError(ex.SqliteErrorCode, 16, 1, ex.Message));
+					_errors.Add(new SqlError(ex is SqliteException ? ((SqliteException)ex).SqliteErrorCode : 50000, 16, 1, ex.Message));
 				}
 				bool failed = WriteErrors(writer);
 				ushort status = (ushort)((rowCount >= 0 ? DoneCount : 0) | (failed ? DoneError : 0));
