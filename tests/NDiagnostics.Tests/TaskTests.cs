@@ -3,6 +3,7 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Microsoft.Win32;
 using Xunit;
@@ -134,8 +135,10 @@ namespace TaldaLio.NDiagnostics.Tests
 		[Fact]
 		public void UrlTaskGetsTheUrl()
 		{
-			int port = 20000 + new Random().Next(20000);
-			string prefix = "http://127.0.0.1:" + port + "/";
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			string prefix = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+			free.Stop();
 			using (HttpListener listener = new HttpListener())
 			{
 				listener.Prefixes.Add(prefix);
