@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Xunit;
 
@@ -5,6 +6,11 @@ namespace TaldaLio.NDiagnostics.Tests
 {
 	internal static class Configuration
 	{
+		/// <summary>
+		/// A path that does not exist.
+		/// </summary>
+		public static readonly string Missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
 		/// <summary>
 		/// Writes a configuration file and returns its path.
 		/// </summary>

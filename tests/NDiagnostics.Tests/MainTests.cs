@@ -15,8 +15,6 @@ namespace TaldaLio.NDiagnostics.Tests
 	/// </summary>
 	public class MainTests
 	{
-		private static readonly string Missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
-
 		private static T Get<T>(Main main, string field)
 		{
 			return (T)typeof(Main).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(main);
@@ -71,7 +69,6 @@ namespace TaldaLio.NDiagnostics.Tests
 		private static Form CloseNextDialog(Main main, Action open)
 		{
 			Form dialog = null;
-			List<string> texts = new List<string>();
 			using (Timer timer = new Timer())
 			{
 				timer.Interval = 100;
@@ -98,8 +95,8 @@ namespace TaldaLio.NDiagnostics.Tests
 		public void ScanShowsEachResultAndTheSummary()
 		{
 			using (Main main = Open("<Task name=\"FolderTask\" description=\"Here\" path=\"" + Path.GetTempPath() + "\"/>" +
-				"<Task name=\"FolderTask\" description=\"Gone\" path=\"" + Missing + "\"/>" +
-				"<Task name=\"FolderTask\" description=\"Soft\" path=\"" + Missing + "\" failAsWarning=\"true\"/>"))
+				"<Task name=\"FolderTask\" description=\"Gone\" path=\"" + Configuration.Missing + "\"/>" +
+				"<Task name=\"FolderTask\" description=\"Soft\" path=\"" + Configuration.Missing + "\" failAsWarning=\"true\"/>"))
 			{
 				Assert.Equal("Window - NDiagnostics", main.Text);
 				Assert.Equal(new[] { "Not Run", "Not Run", "Not Run" }, Column(main, 1));
@@ -108,7 +105,7 @@ namespace TaldaLio.NDiagnostics.Tests
 
 				Assert.Equal(new[] { "Here", "Gone", "Soft" }, Column(main, 0));
 				Assert.Equal(new[] { "Successful", "Error", "Warning" }, Column(main, 1));
-				string failure = "Folder '" + Missing + "' could not be found.";
+				string failure = "Folder '" + Configuration.Missing + "' could not be found.";
 				Assert.Equal(new[] { "", failure, failure }, Column(main, 2));
 				Assert.Equal("1 Passed, 1 Failed, 1 Warnings, 0 Skipped", Summary(main));
 			}
@@ -151,7 +148,7 @@ namespace TaldaLio.NDiagnostics.Tests
 		[Fact]
 		public void ViewTaskMessageShowsTheSelectedTasksMessage()
 		{
-			using (Main main = Open("<Task name=\"FolderTask\" description=\"Gone\" path=\"" + Missing + "\"/>"))
+			using (Main main = Open("<Task name=\"FolderTask\" description=\"Gone\" path=\"" + Configuration.Missing + "\"/>"))
 			{
 				ToolStripMenuItem menu = Get<ToolStripMenuItem>(main, "menuViewTaskMessage");
 				Assert.Null(CloseNextDialog(main, menu.PerformClick));
@@ -162,7 +159,7 @@ namespace TaldaLio.NDiagnostics.Tests
 
 				Assert.Equal("Gone", box.Text);
 				// Mono's message box keeps its text in this field.
-				Assert.Equal("Folder '" + Missing + "' could not be found.",
+				Assert.Equal("Folder '" + Configuration.Missing + "' could not be found.",
 					box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
 			}
 		}

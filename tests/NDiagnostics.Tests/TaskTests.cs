@@ -15,7 +15,6 @@ namespace TaldaLio.NDiagnostics.Tests
 	/// </summary>
 	public class TaskTests
 	{
-		private static readonly string Missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 		// The SQL Server stand-in that .ci/run starts (stubs/SqlServer).
 		private const string SqlServer = "Server=127.0.0.1,14330;User ID=sa;Password=stand-in;Connect Timeout=5";
 
@@ -52,7 +51,7 @@ namespace TaldaLio.NDiagnostics.Tests
 			AssertFails("The process did not complete successfully.  The expected exit code is 0; The actual exit code is 3.",
 				Configuration.Run("<Task name=\"ExecTask\" path=\"/bin/sh\" arguments=\"-c &quot;exit 3&quot;\"/>"));
 
-			DiagnosticTask missing = Configuration.Run("<Task name=\"ExecTask\" path=\"" + Missing + "\"/>");
+			DiagnosticTask missing = Configuration.Run("<Task name=\"ExecTask\" path=\"" + Configuration.Missing + "\"/>");
 			Assert.Equal(TaskStatus.Error, missing.Status);
 			Assert.StartsWith("The process could not be started: ", missing.Message);
 		}
@@ -81,8 +80,8 @@ namespace TaldaLio.NDiagnostics.Tests
 				Configuration.Run("<Task name=\"FileTask\" path=\"" + exe + "\" version=\"1.0.0.1\"/>"));
 			AssertFails("The file version does not match. The actual version is '1.0.0.0' but should be at least '1.0.1'.",
 				Configuration.Run("<Task name=\"FileTask\" path=\"" + exe + "\" minVersion=\"1.0.1\"/>"));
-			AssertFails("The file '" + Missing + "' could not be found.",
-				Configuration.Run("<Task name=\"FileTask\" path=\"" + Missing + "\"/>"));
+			AssertFails("The file '" + Configuration.Missing + "' could not be found.",
+				Configuration.Run("<Task name=\"FileTask\" path=\"" + Configuration.Missing + "\"/>"));
 		}
 
 		[Fact]
