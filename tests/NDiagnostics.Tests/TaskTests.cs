@@ -15,9 +15,6 @@ namespace TaldaLio.NDiagnostics.Tests
 	/// </summary>
 	public class TaskTests
 	{
-		// The SQL Server stand-in that .ci/run starts (stubs/SqlServer).
-		private const string SqlServer = "Server=127.0.0.1,14330;User ID=sa;Password=stand-in;Connect Timeout=5";
-
 		private static void AssertPasses(DiagnosticTask task)
 		{
 			Assert.Equal("", task.Message);
@@ -41,6 +38,53 @@ namespace TaldaLio.NDiagnostics.Tests
 			finally
 			{
 				Environment.SetEnvironmentVariable(name, saved);
+			}
+		}
+
+		private static int FreePort()
+		{
+			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+			free.Start();
+			int port = ((IPEndPoint)free.LocalEndpoint).Port;
+			free.Stop();
+			return port;
+		}
+
+		/// <summary>
+		/// Builds the SQL Server stand-in (stubs/SqlServer) and starts it on the port with a new database file in
+		/// the temporary folder; returns once it listens.
+		/// </summary>
+		private static Process StartSqlServer(int port)
+		{
+			// The test assembly's own location: xunit runs a shadow copy of it.
+			string folder = Path.GetDirectoryName(new Uri(typeof(TaskTests).Assembly.CodeBase).LocalPath);
+			while (!Directory.Exists(Path.Combine(folder, "stubs", "SqlServer")))
+				folder = Path.GetDirectoryName(folder);
+			ProcessStartInfo build = new ProcessStartInfo("dotnet", "build \"" + Path.Combine(folder, "stubs", "SqlServer") + "\" -t:Build -getProperty:TargetPath");
+			build.UseShellExecute = false;
+			build.RedirectStandardOutput = true;
+			string standIn;
+			using (Process building = Process.Start(build))
+			{
+				standIn = building.StandardOutput.ReadToEnd().Trim();
+				building.WaitForExit();
+				Assert.True(building.ExitCode == 0, standIn);
+			}
+
+			string database = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db");
+			Process server = Process.Start(new ProcessStartInfo("dotnet", "\"" + standIn + "\" " + port + " \"" + database + "\"") { UseShellExecute = false });
+			Stopwatch watch = Stopwatch.StartNew();
+			while (true)
+			{
+				try
+				{
+					using (new TcpClient("127.0.0.1", port))
+						return server;
+				}
+				catch (SocketException) when (!server.HasExited && watch.Elapsed < TimeSpan.FromSeconds(60))
+				{
+					Thread.Sleep(100);
+				}
 			}
 		}
 
@@ -134,10 +178,7 @@ namespace TaldaLio.NDiagnostics.Tests
 		[Fact]
 		public void UrlTaskGetsTheUrl()
 		{
-			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-			free.Start();
-			string prefix = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
-			free.Stop();
+			string prefix = "http://127.0.0.1:" + FreePort() + "/";
 			using (HttpListener listener = new HttpListener())
 			{
 				listener.Prefixes.Add(prefix);
@@ -186,28 +227,38 @@ namespace TaldaLio.NDiagnostics.Tests
 		[Fact]
 		public void SqlServerTaskChecksTableAndQuery()
 		{
-			string table = "Customers" + Guid.NewGuid().ToString("N");
-			using (SqlConnection connection = new SqlConnection(SqlServer))
+			int port = FreePort();
+			Process server = StartSqlServer(port);
+			try
 			{
-				connection.Open();
-				new SqlCommand("CREATE TABLE " + table + " (Name TEXT)", connection).ExecuteNonQuery();
-				SqlCommand insert = new SqlCommand("INSERT INTO " + table + " VALUES (@name)", connection);
-				insert.Parameters.AddWithValue("@name", "Ann");
-				insert.ExecuteNonQuery();
+				string sqlServer = "Server=127.0.0.1," + port + ";User ID=sa;Password=stand-in;Connect Timeout=5";
+				string table = "Customers" + Guid.NewGuid().ToString("N");
+				using (SqlConnection connection = new SqlConnection(sqlServer))
+				{
+					connection.Open();
+					new SqlCommand("CREATE TABLE " + table + " (Name TEXT)", connection).ExecuteNonQuery();
+					SqlCommand insert = new SqlCommand("INSERT INTO " + table + " VALUES (@name)", connection);
+					insert.Parameters.AddWithValue("@name", "Ann");
+					insert.ExecuteNonQuery();
+				}
+				string task = "<Task name=\"SqlServerTask\" connectionString=\"" + sqlServer + "\" ";
+
+				AssertPasses(Configuration.Run(task + "tableName=\"dbo." + table + "\" scalarQuery=\"SELECT Name FROM " + table + "\" scalarValue=\"ann\"/>"));
+				AssertFails("A query result of 'Bob' was expected; 'Ann' was returned.",
+					Configuration.Run(task + "scalarQuery=\"SELECT Name FROM " + table + "\" scalarValue=\"Bob\"/>"));
+				// Mono's SqlException.Message repeats the server's message on a second line.
+				DiagnosticTask missing = Configuration.Run(task + "tableName=\"dbo.Missing\"/>");
+				Assert.Equal(TaskStatus.Error, missing.Status);
+				Assert.Equal("Invalid object name 'dbo.Missing'.", missing.Message.Split('\n')[0]);
+
+				DiagnosticTask down = Configuration.Run("<Task name=\"SqlServerTask\" connectionString=\"Server=127.0.0.1,1;User ID=sa;Password=x;Connect Timeout=2\"/>");
+				Assert.Equal(TaskStatus.Error, down.Status);
+				Assert.NotEqual("", down.Message);
 			}
-			string task = "<Task name=\"SqlServerTask\" connectionString=\"" + SqlServer + "\" ";
-
-			AssertPasses(Configuration.Run(task + "tableName=\"dbo." + table + "\" scalarQuery=\"SELECT Name FROM " + table + "\" scalarValue=\"ann\"/>"));
-			AssertFails("A query result of 'Bob' was expected; 'Ann' was returned.",
-				Configuration.Run(task + "scalarQuery=\"SELECT Name FROM " + table + "\" scalarValue=\"Bob\"/>"));
-			// Mono's SqlException.Message repeats the server's message on a second line.
-			DiagnosticTask missing = Configuration.Run(task + "tableName=\"dbo.Missing\"/>");
-			Assert.Equal(TaskStatus.Error, missing.Status);
-			Assert.Equal("Invalid object name 'dbo.Missing'.", missing.Message.Split('\n')[0]);
-
-			DiagnosticTask down = Configuration.Run("<Task name=\"SqlServerTask\" connectionString=\"Server=127.0.0.1,1;User ID=sa;Password=x;Connect Timeout=2\"/>");
-			Assert.Equal(TaskStatus.Error, down.Status);
-			Assert.NotEqual("", down.Message);
+			finally
+			{
+				server.Kill();
+			}
 		}
 	}
 }
