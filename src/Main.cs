@@ -140,7 +140,6 @@ namespace TaldaLio.NDiagnostics
 			// 
 			this.toolStripSeparator1.Name = "toolStripSeparator1";
 			this.toolStripSeparator1.Size = new System.Drawing.Size(175, 6);
-			this.toolStripSeparator1.Click += new System.EventHandler(this.btnStartScan_Click);
 			// 
 			// menuViewTaskMessage
 			// 

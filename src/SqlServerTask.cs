@@ -96,13 +96,13 @@ namespace TaldaLio.NDiagnostics
 							{
 								object value = command.ExecuteScalar();
 								// A query that returns no rows gives null, which is compared as
-								// the empty string, so an empty ScalarValue passes in that case.
+								// the empty string, so an empty or missing ScalarValue passes in that case.
 								if (value == null)
 									value = string.Empty;
 								// Comparison is on ToString() text, ignoring case in the current
 								// culture, so numbers and dates must be written as this culture
 								// formats them.
-								if (!string.Equals(this.ScalarValue, value.ToString(), StringComparison.CurrentCultureIgnoreCase))
+								if (!string.Equals(this.ScalarValue ?? string.Empty, value.ToString(), StringComparison.CurrentCultureIgnoreCase))
 								{
 									Status = TaskStatus.Error;
 									Message += (Message.Length > 0 ? "\n" : "") + string.Format("A query result of '{0}' was expected; '{1}' was returned.", this.ScalarValue, value);
