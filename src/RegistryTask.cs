@@ -139,6 +139,7 @@ namespace TaldaLio.NDiagnostics
 						}
 					}
 				}
+				currentKey.Close();
 			}
 
 			// Success is read from Message rather than Status, so every failure path must append a

@@ -136,19 +136,25 @@ namespace TaldaLio.NDiagnostics
                 // Domain and role are placed straight into the WQL condition, so a quote in either
                 // name breaks the query.
                 SelectQuery query = new SelectQuery("Win32_GroupUser", string.Format("GroupComponent=\"Win32_Group.Domain='{0}',Name='{1}'\"", domainName, roleName));
-                ManagementObjectSearcher searcher = new ManagementObjectSearcher(query);
-                foreach (ManagementObject member in searcher.Get())
+                using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                using (ManagementObjectCollection members = searcher.Get())
                 {
-                    ManagementPath path = new ManagementPath(member["PartComponent"].ToString());
-                    if (path.ClassName == "Win32_UserAccount")
+                    foreach (ManagementObject member in members)
                     {
-                        userList.Add(GetValue(path.RelativePath, "Name"));
-                    }
-                    else if (path.ClassName == "Win32_Group")
-                    {
-                        // Nested group members are looked up by the group's domain and name parsed
-                        // from its relative path.
-                        success = GetUsers(GetValue(path.RelativePath, "Win32_Group.Domain"), GetValue(path.RelativePath, "Name"), userList);
+                        using (member)
+                        {
+                            ManagementPath path = new ManagementPath(member["PartComponent"].ToString());
+                            if (path.ClassName == "Win32_UserAccount")
+                            {
+                                userList.Add(GetValue(path.RelativePath, "Name"));
+                            }
+                            else if (path.ClassName == "Win32_Group")
+                            {
+                                // Nested group members are looked up by the group's domain and name parsed
+                                // from its relative path.
+                                success = GetUsers(GetValue(path.RelativePath, "Win32_Group.Domain"), GetValue(path.RelativePath, "Name"), userList);
+                            }
+                        }
                     }
                 }
             }

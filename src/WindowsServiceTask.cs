@@ -82,6 +82,7 @@ namespace TaldaLio.NDiagnostics
                         Message = Message + (Message.Length > 0 ? "\n" : "") + string.Format("The Windows Service Startup Account should be '{0}' but is currently '{1}'.", StartupAccount, serviceStartupAccount);
                     }
                 }
+                serviceController.Dispose();
             }
             return Message.Length == 0;
         }
@@ -93,11 +94,12 @@ namespace TaldaLio.NDiagnostics
             ServiceController controller = null;
             foreach (ServiceController sc in ServiceController.GetServices())
             {
-                if (sc.ServiceName.Equals(serviceName, StringComparison.CurrentCultureIgnoreCase))
+                if (controller == null && sc.ServiceName.Equals(serviceName, StringComparison.CurrentCultureIgnoreCase))
                 {
                     controller = sc;
-                    break;
+                    continue;
                 }
+                sc.Dispose();
             }
             return controller;
         }
@@ -108,14 +110,19 @@ namespace TaldaLio.NDiagnostics
         private string GetStartupType(string serviceName)
         {
             string startupType = string.Empty;
-            ManagementClass managementClass = new ManagementClass("WIN32_Service");
-            ManagementObjectCollection instances = managementClass.GetInstances();
-            foreach (ManagementObject instance in instances)
+            using (ManagementClass managementClass = new ManagementClass("WIN32_Service"))
+            using (ManagementObjectCollection instances = managementClass.GetInstances())
             {
-                if (instance.GetPropertyValue("Name").ToString().Equals(serviceName, StringComparison.CurrentCultureIgnoreCase))
+                foreach (ManagementObject instance in instances)
                 {
-                    startupType = instance.GetPropertyValue("StartMode").ToString();
-                    break;
+                    using (instance)
+                    {
+                        if (instance.GetPropertyValue("Name").ToString().Equals(serviceName, StringComparison.CurrentCultureIgnoreCase))
+                        {
+                            startupType = instance.GetPropertyValue("StartMode").ToString();
+                            break;
+                        }
+                    }
                 }
             }
             return startupType;
@@ -127,14 +134,19 @@ namespace TaldaLio.NDiagnostics
         private string GetStartupAccount(string serviceName)
         {
             string startupAccount = string.Empty;
-            ManagementClass managementClass = new ManagementClass("WIN32_Service");
-            ManagementObjectCollection instances = managementClass.GetInstances();
-            foreach (ManagementObject instance in instances)
+            using (ManagementClass managementClass = new ManagementClass("WIN32_Service"))
+            using (ManagementObjectCollection instances = managementClass.GetInstances())
             {
-                if (instance.GetPropertyValue("Name").ToString().Equals(serviceName, StringComparison.CurrentCultureIgnoreCase))
+                foreach (ManagementObject instance in instances)
                 {
-                    startupAccount = instance.GetPropertyValue("StartName").ToString();
-                    break;
+                    using (instance)
+                    {
+                        if (instance.GetPropertyValue("Name").ToString().Equals(serviceName, StringComparison.CurrentCultureIgnoreCase))
+                        {
+                            startupAccount = instance.GetPropertyValue("StartName").ToString();
+                            break;
+                        }
+                    }
                 }
             }
             return startupAccount;

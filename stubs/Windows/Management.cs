@@ -3,6 +3,7 @@
 // from /etc/group and /etc/passwd; Win32_Service answers from the service table (ServiceTable).
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 using System.ServiceProcess;
 using System.Text.RegularExpressions;
@@ -21,7 +22,7 @@ namespace System.Management
 		public string Condition { get; private set; }
 	}
 
-	public class ManagementObjectSearcher
+	public class ManagementObjectSearcher : Component
 	{
 		private readonly SelectQuery _query;
 
@@ -78,7 +79,7 @@ namespace System.Management
 		}
 	}
 
-	public class ManagementClass
+	public class ManagementClass : Component
 	{
 		private readonly string _path;
 
@@ -102,7 +103,7 @@ namespace System.Management
 		}
 	}
 
-	public class ManagementObjectCollection : IEnumerable
+	public class ManagementObjectCollection : IEnumerable, IDisposable
 	{
 		private readonly List<ManagementObject> _objects = new List<ManagementObject>();
 
@@ -115,9 +116,16 @@ namespace System.Management
 		{
 			return _objects.GetEnumerator();
 		}
+
+		/// <summary>
+		/// Nothing to release: the objects are plain values in memory.
+		/// </summary>
+		public void Dispose()
+		{
+		}
 	}
 
-	public class ManagementObject
+	public class ManagementObject : Component
 	{
 		private readonly Dictionary<string, object> _properties = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 

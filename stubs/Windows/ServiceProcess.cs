@@ -1,6 +1,7 @@
 // Stand-in for the Windows service manager (System.ServiceProcess) where Windows is not the host:
 // only the members that WindowsServiceTask calls, answered from the service table (ServiceTable).
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
 
 namespace System.ServiceProcess
@@ -16,7 +17,7 @@ namespace System.ServiceProcess
 		Paused = 7,
 	}
 
-	public class ServiceController
+	public class ServiceController : Component
 	{
 		public string ServiceName { get; private set; }
 		public ServiceControllerStatus Status { get; private set; }
