@@ -187,9 +187,9 @@ namespace TaldaLio.NDiagnostics
 			// 
 			this.bgWorker.WorkerReportsProgress = true;
 			this.bgWorker.WorkerSupportsCancellation = true;
-			this.bgWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(this.gbWorker_DoWork);
-			this.bgWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.gbWorker_RunWorkerCompleted);
-			this.bgWorker.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.gbWorker_ProgressChanged);
+			this.bgWorker.DoWork += new System.ComponentModel.DoWorkEventHandler(this.bgWorker_DoWork);
+			this.bgWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(this.bgWorker_RunWorkerCompleted);
+			this.bgWorker.ProgressChanged += new System.ComponentModel.ProgressChangedEventHandler(this.bgWorker_ProgressChanged);
 			// 
 			// pbProgress
 			// 
@@ -427,7 +427,7 @@ namespace TaldaLio.NDiagnostics
 		/// </summary>
 		/// <remarks>This method performs the scanning and reporting of the tasks to the
 		/// display via the ReportProgress method.</remarks>
-		private void gbWorker_DoWork(object sender, DoWorkEventArgs e)
+		private void bgWorker_DoWork(object sender, DoWorkEventArgs e)
 		{
 			int count = 0;
 
@@ -449,13 +449,13 @@ namespace TaldaLio.NDiagnostics
 					// Each task reports twice with the same percentage: once while Scanning so the
 					// row shows it in progress, then after Execute with its result. With 4 tasks,
 					// the second task reports (int)(2 / 4 * 100) = 50 both times.
-					bgWorker.ReportProgress((int)((decimal)count / (decimal)this._taskHandler.TaskCount * 100), task);
+					bgWorker.ReportProgress((int)((decimal)count / this._taskHandler.TaskCount * 100), task);
 					System.Threading.Thread.Sleep(0);
 
 					// Execute is called on the worker thread; only ReportProgress touches the
 					// controls.
 					task.Execute();
-					bgWorker.ReportProgress((int)((decimal)count / (decimal)this._taskHandler.TaskCount * 100), task);
+					bgWorker.ReportProgress((int)((decimal)count / this._taskHandler.TaskCount * 100), task);
 					System.Threading.Thread.Sleep(0);
 				}
 			}
@@ -464,7 +464,7 @@ namespace TaldaLio.NDiagnostics
 		/// <summary>
 		/// Occurs when the thread processing and reporting a task progress changes.
 		/// </summary>
-		private void gbWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
+		private void bgWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
 		{
 			// Runs on the UI thread; e.UserState is the task passed to ReportProgress.
 			this.SuspendLayout();
@@ -512,12 +512,12 @@ namespace TaldaLio.NDiagnostics
 		/// <summary>
 		/// Occurs when the worker processing the diagnostic tasks completes.
 		/// </summary>
-		private void gbWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+		private void bgWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
 		{
 			// Reset the button images and text...
 			btnStartScan.Text = "Start Scan";
-			btnStartScan.ImageIndex = 4;
-			menuStartScan.Image = imgIcons.Images[4];
+			btnStartScan.ImageIndex = IMG_START;
+			menuStartScan.Image = imgIcons.Images[IMG_START];
 			menuStartScan.Text = btnStartScan.Text;
 
 			// Create Summary Status...
@@ -550,8 +550,8 @@ namespace TaldaLio.NDiagnostics
 		private void StartScan()
 		{
 			btnStartScan.Text = "Cancel";
-			btnStartScan.ImageIndex = 5;	// stop
-			menuStartScan.Image = imgIcons.Images[5];
+			btnStartScan.ImageIndex = IMG_STOP;
+			menuStartScan.Image = imgIcons.Images[IMG_STOP];
 			menuStartScan.Text = btnStartScan.Text;
 			// InitializeDisplay rebuilds every row and hides the progress bar, so the progress bar
 			// must be shown again after it.
@@ -566,8 +566,8 @@ namespace TaldaLio.NDiagnostics
 		private void StopScan()
 		{
 			btnStartScan.Text = "Start Scan";
-			btnStartScan.ImageIndex = 4;	// start
-			menuStartScan.Image = imgIcons.Images[4];
+			btnStartScan.ImageIndex = IMG_START;
+			menuStartScan.Image = imgIcons.Images[IMG_START];
 			menuStartScan.Text = btnStartScan.Text;
 			pbProgress.Visible = false;
 			// CancelAsync only sets a flag; the worker stops at the next task, and
