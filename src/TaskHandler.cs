@@ -105,7 +105,7 @@ namespace TaldaLio.NDiagnostics
                     _title = "NDiagnostics";
                 }
             }
-            XmlNodeList subGroupNodes;
+            XmlNodeList taskNodes;
             TaskGroup taskGroup;
             DiagnosticTask task;
 
@@ -131,17 +131,17 @@ namespace TaldaLio.NDiagnostics
                 _groups.Add(taskGroup);
 
                 // Validate configuration
-                subGroupNodes = groupNode.SelectNodes("Task");
-                if (subGroupNodes == null || (subGroupNodes.Count == 0))
+                taskNodes = groupNode.SelectNodes("Task");
+                if (taskNodes == null || (taskNodes.Count == 0))
                 {
                     throw new InvalidOperationException("Each <Group> element within the diagnostics configuration file must contain at least one <Task> element.");
                 }
 
-                foreach (XmlNode subGroupNode in subGroupNodes)
+                foreach (XmlNode taskNode in taskNodes)
                 {
                     // The element's name attribute selects the task type, compared
                     // case-insensitively; an unknown name throws and aborts the whole load.
-                    task = GetDiagnosticTask(subGroupNode.Attributes["name"].Value, subGroupNode, taskGroup);
+                    task = GetDiagnosticTask(taskNode.Attributes["name"].Value, taskNode, taskGroup);
                     // A disabled task comes back as null and is left out, so it never counts
                     // toward TaskCount or any status count.
                     if (task != null)
